@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CliWrap;
 using CliWrap.Buffered;
+using Command = System.CommandLine.Command;
 
 class Program
 {
