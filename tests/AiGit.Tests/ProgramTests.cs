@@ -35,7 +35,7 @@ public class ProgramTests
     {
         var path = Environment.GetEnvironmentVariable("PATH");
         var result = await Cli.Wrap("dotnet")
-            .WithArguments(Path.Combine(AppContext.BaseDirectory, "AiGit.dll") + " " + args)
+            .WithArguments([Path.Combine(AppContext.BaseDirectory, "AiGit.dll"), .. args.Split(' ')])
             .WithWorkingDirectory(dir)
             .WithEnvironmentVariables(env => env.Set("PATH", with_stubs ? stubs_dir + ":" + path : path))
             .WithStandardInputPipe(PipeSource.FromString(input))
