@@ -257,7 +257,24 @@ class Program
                 return null;
             }
 
-            return result.StandardOutput;
+            var diff = result.StandardOutput;
+            if (!no_stage)
+            {
+                // Untracked files are staged with the rest, so their diffs belong in the message too
+                var untracked_args = new String[] { "ls-files", "-z", "--others", "--exclude-standard", "--", ":/" }.Concat(extensions_to_exclude.Select(o => ":!" + o));
+                var untracked_result = await Cli.Wrap("git")
+                    .WithArguments(untracked_args)
+                    .ExecuteBufferedAsync();
+                foreach (var file in untracked_result.StandardOutput.Split('\0', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var file_result = await Cli.Wrap("git")
+                        .WithArguments(["diff", "--no-index", "--", "/dev/null", file])
+                        .WithValidation(CommandResultValidation.None)
+                        .ExecuteBufferedAsync();
+                    diff += file_result.StandardOutput;
+                }
+            }
+            return diff;
         }
         catch (Exception ex)
         {

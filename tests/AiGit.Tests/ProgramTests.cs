@@ -68,7 +68,7 @@ public class ProgramTests
 
         await RunAsync(dir, "commit");
 
-        Assert.Equal("chore: update a.txt", await GitAsync(dir, "log -1 --format=%s"));
+        Assert.Equal("chore: update a.txt, new.txt", await GitAsync(dir, "log -1 --format=%s"));
         Assert.Equal("", await GitAsync(dir, "status --porcelain"));
     }
 
