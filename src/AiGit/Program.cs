@@ -100,7 +100,7 @@ class Program
             while (true)
             {
                 var message = await GenerateCommitMessageAsync(ai_cli, no_stage);
-                if (message == null) break;
+                if (message == null) return;
 
                 Console.WriteLine("Commit Message: " + message);
                 if (interactive)
@@ -118,7 +118,7 @@ class Program
                             return;
                     }
                 }
-                await CommitChangesAsync(message, no_stage);
+                if (!await CommitChangesAsync(message, no_stage)) return;
                 break;
             }
             await PushChangesAsync();

@@ -102,7 +102,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task CommitPush_PushesTheCommitUpstream()
+    public async Task CommitPush_PushesTheCommitUpstream_AndNothingWithoutACommit()
     {
         var remote = Directory.CreateTempSubdirectory("aigit-remote-").FullName;
         await GitAsync(remote, "init -q --bare");
@@ -113,6 +113,14 @@ public class ProgramTests
 
         await RunAsync(dir, "commit-push");
 
+        Assert.Equal("chore: update a.txt", await GitAsync(remote, "log -1 --format=%s"));
+
+        await GitAsync(dir, "commit -q --allow-empty -m local");
+        Assert.Contains("No changes to commit.", await RunAsync(dir, "commit-push"));
+        File.AppendAllText(Path.Combine(dir, "a.txt"), "more\n");
+        File.WriteAllText(Path.Combine(dir, ".git/hooks/pre-commit"), "#!/bin/sh\nexit 1\n");
+        File.SetUnixFileMode(Path.Combine(dir, ".git/hooks/pre-commit"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Assert.Contains("Error: Failed to commit changes.", await RunAsync(dir, "commit-push"));
         Assert.Equal("chore: update a.txt", await GitAsync(remote, "log -1 --format=%s"));
     }
 
