@@ -88,7 +88,7 @@ class Program
                 }
                 await CommitChangesAsync(message, no_stage);
                 break;
-            };
+            }
         });
 
         commit_push_command.SetAction(async (ParseResult result, CancellationToken _) =>
