@@ -370,7 +370,7 @@ class Program
     {
         try
         {
-            var result = await Cli.Wrap(command)
+            await Cli.Wrap(command)
                 .WithArguments("--version")
                 .WithValidation(CommandResultValidation.None)
                 .ExecuteBufferedAsync();
